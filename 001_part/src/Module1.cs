@@ -10,6 +10,8 @@ using System.Text;
 
 internal partial class Module1
 {
+    private static bool TESTING_MESSAGES = false;
+
     internal static int CheckMinFrameworkInstalled()
     {
         return 0;
@@ -155,7 +157,7 @@ internal partial class Module1
                 MessageBox.Show("PEM test - " + MFForeignKeyFilePathName, "DoJpkInitUploadFile");
             }
             MFPublicKey = Encoding.UTF8.GetBytes(
-                "-----BEGIN CERTIFICATE-----" +
+                "-----BEGIN CERTIFICATE-----\n" +
                 "MIIGNTCCBB2gAwIBAgIQIwkLMy04HC5dhOoz6Pzn5zANBgkqhkiG9w0BAQsFADBO" +
                 "MQswCQYDVQQGEwJQTDEhMB8GA1UECgwYQXNzZWNvIERhdGEgU3lzdGVtcyBTLkEu" +
                 "MRwwGgYDVQQDDBNDZXJ0dW0gU01JTUUgUlNBIENBMB4XDTI1MDcwNzA4NTE1NFoX" +
@@ -190,7 +192,7 @@ internal partial class Module1
                 "RkGR0JmH1peGs9IAW3RXRJ1IoQ79X1uZ0c1ZvSqpNnt5oKx77ttgdLDfT7PKkp+Y" +
                 "U2F+4q1/Dfzd4ke5RXFB8tG44Pby1Gpe7baGTZgs0goP8h2ciHk3d8vk4pgR0JtD" +
                 "gGV3VpK9l1+i" +
-                "-----END CERTIFICATE-----");
+                "\n-----END CERTIFICATE-----");
         }
         else
         {
@@ -199,7 +201,7 @@ internal partial class Module1
                 MessageBox.Show("PEM prod - " + MFForeignKeyFilePathName, "DoJpkInitUploadFile");
             }
             MFPublicKey = Encoding.UTF8.GetBytes(
-                "-----BEGIN CERTIFICATE-----" +
+                "-----BEGIN CERTIFICATE-----\n" +
                 "MIIGNTCCBB2gAwIBAgIQOALR4JTl1Rw150X5pVnrXTANBgkqhkiG9w0BAQsFADBO" +
                 "MQswCQYDVQQGEwJQTDEhMB8GA1UECgwYQXNzZWNvIERhdGEgU3lzdGVtcyBTLkEu" +
                 "MRwwGgYDVQQDDBNDZXJ0dW0gU01JTUUgUlNBIENBMB4XDTI1MDcwNzEwMzQxMloX" +
@@ -234,7 +236,7 @@ internal partial class Module1
                 "v8PktIlMRP5pfw/SEp9O1qVZevgyudpo27KYJacqdtKGyAotV2PITUz2omq3ACuz" +
                 "PxzQ8fI09MXe+39Q33IuIfT+w3dD5BdYwPtv4bKQz9UJE3RCdIPJLYtyhZ+MGtqG" +
                 "HLNQIYVaO7ks" +
-                "-----END CERTIFICATE-----");
+                "\n-----END CERTIFICATE-----");
         }
         //================================================================================
         // Tworzy klucz AES z losowanych liczb
