@@ -23,8 +23,14 @@ internal static class Program
             Console.WriteLine("SendJpkBlobToAzure: " + Module1.SendJpkBlobToAzure(Ansi(args[1]), Ansi(args[2])));
             return 0;
         }
+        if (args.Length == 5 && args[0] == "mail")
+        {
+            Console.WriteLine("GetMessage: " + SendEmailHelper.PrepareMessage.GetMessage(args[1], args[2], args[3], args[4]));
+            return 0;
+        }
         Console.WriteLine("Użycie: Host.exe jpk katalog plikJpk.xml plikInitUpload.xml plik.zip plik.zip.aes plikPem plikAuthData");
         Console.WriteLine("        Host.exe azure adresBlobu plik");
+        Console.WriteLine("        Host.exe mail adresat temat treść plik1;plik2");
         return 1;
     }
 }
