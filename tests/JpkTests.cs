@@ -107,11 +107,12 @@ public unsafe class JpkTests : IDisposable
     [Fact]
     public void ParseFormDataUnescapesPairsAndSkipsOthers()
     {
-        var data = Module1.ParseFormData("a=1&b=x%20y&c&d=1=2&e%3D=%26");
+        var data = Module1.ParseFormData("a=1&b=x%20y&c&d=1=2&e%3D=%26&f+g=h+i%2B");
 
-        Assert.Equal(new[] { "a", "b", "e=" }, data.AllKeys);
+        Assert.Equal(new[] { "a", "b", "e=", "f g" }, data.AllKeys);
         Assert.Equal("1", data["a"]);
         Assert.Equal("x y", data["b"]);
         Assert.Equal("&", data["e="]);
+        Assert.Equal("h i+", data["f g"]);
     }
 }

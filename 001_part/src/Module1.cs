@@ -581,8 +581,8 @@ internal partial class Module1
             string[] parts = item.Split('=');
             if (parts.Length == 2)
             {
-                string name = Uri.UnescapeDataString(parts[0]);
-                string value = Uri.UnescapeDataString(parts[1]);
+                string name = Uri.UnescapeDataString(parts[0].Replace('+', ' '));
+                string value = Uri.UnescapeDataString(parts[1].Replace('+', ' '));
                 result.Add(name, value);
             }
         }
