@@ -18,26 +18,23 @@ namespace SendEmailHelper
             if (string.IsNullOrEmpty(subject)) subject = " ";
             if (string.IsNullOrEmpty(body)) body = " ";
 
-            int result;
-
             try
             {
                 var mapi = new MAPI();
                 if (!string.IsNullOrEmpty(files))
                 {
-                    var files_array = files.Split(';');
-                    foreach (var file in files_array)
+                    foreach (var file in files.Split(';'))
                     {
-                        mapi.AddAttachment(file.ToString());
+                        mapi.AddAttachment(file);
                     }
                 }
-                mapi.AddRecipientTo(recipent.ToString());
-                mapi.SendMailPopup(subject.ToString(), body.ToString());
+                mapi.AddRecipientTo(recipent);
+                mapi.SendMailPopup(subject, body);
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Wysyłka maila: " + ex.Message, "SendEmailHelper.GetMessage");
-                return result = -1;
+                return -1;
             }
 
             if (DEBUG_MODE) MessageBox.Show("Wszystko okej", "SendEmailHelper.GetMessage");
