@@ -73,7 +73,6 @@ internal partial class Module1
         string EncodedIVToBase64String;
         X509Certificate2 RSACertificate;
         byte[] MFPublicKey;       // tablica, w której będzie się znajdywał certyfikat publiczny RSA dostarczony przez MF
-        int BlockSize;
         string encryptedAuthDataToBase64String;
         string strTestMessage;
         //------------------------------------------------------------------------------------
@@ -145,7 +144,6 @@ internal partial class Module1
         EncodedKeyToBase64String = null;
         EncodedIVToBase64String = null;
         RSACertificate = null;
-        BlockSize = 0;
         encryptedAuthDataToBase64String = null;
         strTestMessage = null;
         //================================================================================
@@ -249,8 +247,6 @@ internal partial class Module1
         {
             AES.GenerateKey();
             AES.GenerateIV();
-            BlockSize = AES.KeySize;
-            BlockSize = AES.BlockSize;
         }
         catch (Exception ex)
         {
@@ -492,9 +488,7 @@ internal partial class Module1
             {
                 MessageBox.Show("zapis do pliku JPK", "DoJpkInitUploadFile");
             }
-            string FileVirtualUploadName;
-            FileVirtualUploadName = FilePath + JpkFileUploadName;
-            File.WriteAllText(FileVirtualUploadName, xmlJpkInitUpload.OuterXml);
+            File.WriteAllText(FilePath + JpkFileUploadName, xmlJpkInitUpload.OuterXml);
         }
         catch (Exception ex)
         {
@@ -516,9 +510,8 @@ internal partial class Module1
         HttpWebRequest ObjHttpWebRequest;
         HttpWebResponse ObjHttpWebResponse;
         byte[] FileByteBuffer;
-        string httpStatus;
         Stream RequestStreamHandler = null;
-        MemoryStream RequestStreamHandler2 = null;
+        MemoryStream FileMemoryStream = null;
         FileStream FileStreamHandler;
         int ReCode;
 
@@ -532,12 +525,12 @@ internal partial class Module1
 
             // gets a copy of the file stream to a memory stream so
             // we can get the byte array to send to Azure
-            RequestStreamHandler2 = new MemoryStream();
-            FileStreamHandler.CopyTo(RequestStreamHandler2);
+            FileMemoryStream = new MemoryStream();
+            FileStreamHandler.CopyTo(FileMemoryStream);
             FileStreamHandler.Close();
 
             // gets the byte array
-            FileByteBuffer = RequestStreamHandler2.ToArray();
+            FileByteBuffer = FileMemoryStream.ToArray();
 
             ObjHttpWebRequest = (HttpWebRequest)WebRequest.Create(jpkUrlLink); // CREATE request
             // the method must be 'PUT' and add the 'x-ms-blob-type'
@@ -552,16 +545,15 @@ internal partial class Module1
             ObjHttpWebResponse = (HttpWebResponse)ObjHttpWebRequest.GetResponse();
             // flush the stream
             RequestStreamHandler.Flush();
-            httpStatus = Convert.ToString(ObjHttpWebResponse.StatusCode);
 
-            if (httpStatus == "Created")
+            if (ObjHttpWebResponse.StatusCode == HttpStatusCode.Created)
             {
                 ReCode = 0;
             }
             else
             {
                 // If there were any problems you will get a message.
-                MessageBox.Show(Convert.ToString(ObjHttpWebResponse.StatusCode) + ": " + Convert.ToString(ObjHttpWebResponse.StatusDescription), "SendJpkBlobToAzure0");
+                MessageBox.Show(ObjHttpWebResponse.StatusCode + ": " + ObjHttpWebResponse.StatusDescription, "SendJpkBlobToAzure0");
                 ReCode = -1;
             }
         }
